@@ -99,7 +99,7 @@ sealed class ClientWindow : Form {
                 Uri uri;
                 // Only the app's own https origin may load. Any other navigation, including a
                 // malformed URL, is cancelled.
-                if (!Uri.TryCreate(e.Uri, UriKind.Absolute, out uri) || uri.GetLeftPart(UriPartial.Authority) != "https://app.vellelor.invalid") e.Cancel = true;
+                if (!Uri.TryCreate(e.Uri, UriKind.Absolute, out uri) || uri.GetLeftPart(UriPartial.Authority) != Rules.Local) e.Cancel = true;
             };
             core.NewWindowRequested += (s, e) => e.Handled = true;
             core.PermissionRequested += (s, e) => e.State = CoreWebView2PermissionState.Deny;
@@ -107,9 +107,9 @@ sealed class ClientWindow : Form {
             core.ContainsFullScreenElementChanged += (s, e) => SetFullScreen(core.ContainsFullScreenElement);
             core.WebMessageReceived += Command;
             // Every request to the app origin is answered by Resource. No real host serves it.
-            core.AddWebResourceRequestedFilter("https://app.vellelor.invalid/*", CoreWebView2WebResourceContext.All);
+            core.AddWebResourceRequestedFilter(Rules.Local + "/*", CoreWebView2WebResourceContext.All);
             core.WebResourceRequested += Resource;
-            core.Navigate("https://app.vellelor.invalid/");
+            core.Navigate(Rules.Local + "/");
             tray = new NotifyIcon { Icon = Icon, Text = "VelleLor", Visible = true };
             ContextMenuStrip menu = new ContextMenuStrip();
             menu.Items.Add("Abrir VelleLor", null, (s, e) => Restore());
@@ -221,7 +221,7 @@ sealed class ClientWindow : Form {
                 Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(resource);
                 // The embedded pages only get scripts from their own origin and network access to
                 // the exchange-rate service.
-                e.Response = view.CoreWebView2.Environment.CreateWebResourceResponse(stream, 200, "OK", "Content-Type: " + Mime(path) + "\r\nCache-Control: no-store\r\nX-Content-Type-Options: nosniff\r\nContent-Security-Policy: default-src 'none'; script-src 'self'; style-src 'self' 'unsafe-inline'; img-src 'self' https://tienda.example data:; media-src 'self' blob:; connect-src https://open.er-api.com; base-uri 'none'; object-src 'none'; frame-src 'none'; form-action 'none'\r\n");
+                e.Response = view.CoreWebView2.Environment.CreateWebResourceResponse(stream, 200, "OK", "Content-Type: " + Mime(path) + "\r\nCache-Control: no-store\r\nX-Content-Type-Options: nosniff\r\nContent-Security-Policy: default-src 'none'; script-src 'self'; style-src 'self' 'unsafe-inline'; img-src 'self' " + Rules.Public + " data:; media-src 'self' blob:; connect-src https://open.er-api.com; base-uri 'none'; object-src 'none'; frame-src 'none'; form-action 'none'\r\n");
                 return;
             }
             if (!Rules.Match(path, "^/stream/[a-f0-9]{32}$")) {
@@ -263,7 +263,7 @@ sealed class ClientWindow : Form {
                 return;
             }
             if (!Rules.MediaPath(streamPath)) throw new Exception();
-            using (HttpRequestMessage remote = new HttpRequestMessage(HttpMethod.Get, "https://media.tienda.example" + streamPath)) {
+            using (HttpRequestMessage remote = new HttpRequestMessage(HttpMethod.Get, Rules.Media + streamPath)) {
                 if (request != null) {
                     // No size is known before the upstream answers. The range is only checked
                     // against long.MaxValue here before it is forwarded unchanged.
@@ -309,20 +309,20 @@ sealed class ClientWindow : Form {
         if (streams.Count > 500) streams.Clear();
         string id = Guid.NewGuid().ToString("N");
         streams[id] = path;
-        return "https://app.vellelor.invalid/stream/" + id;
+        return Rules.Local + "/stream/" + id;
     }
 
     private async Task Grant(bool music, string id) {
-        Dictionary<string, object> response = Data.Map(await session.Request("https://pedidos.tienda.example", music ? "/api/musica/enlace" : "/api/reproduccion/enlace", "POST", music ? (object)new { id = id } : new { code = id }));
+        Dictionary<string, object> response = Data.Map(await session.Request(Rules.Customer, music ? "/api/musica/enlace" : "/api/reproduccion/enlace", "POST", music ? (object)new { id = id } : new { code = id }));
         Uri uri;
         // Only the exact https media origin with no user info is accepted before its token is
         // used.
-        if (!Uri.TryCreate(Data.Text(response, "url"), UriKind.Absolute, out uri) || uri.GetLeftPart(UriPartial.Authority) != "https://media.tienda.example" || uri.UserInfo != "") throw new Exception("Enlace de reproducción inválido.");
+        if (!Uri.TryCreate(Data.Text(response, "url"), UriKind.Absolute, out uri) || uri.GetLeftPart(UriPartial.Authority) != Rules.Media || uri.UserInfo != "") throw new Exception("Enlace de reproducción inválido.");
         // A URL fragment is never sent in an HTTP request, so the 64-hex token is pulled out here
         // and posted to the media host explicitly.
         Match match = Regex.Match(uri.Fragment, "(?:^#|&)token=([a-f0-9]{64})(?:&|$)");
         if (!match.Success) throw new Exception("Enlace incompleto.");
-        await session.Request("https://media.tienda.example", music ? "/api/musica/entrar" : "/api/reproduccion/entrar", "POST", new { token = match.Groups[1].Value });
+        await session.Request(Rules.Media, music ? "/api/musica/entrar" : "/api/reproduccion/entrar", "POST", new { token = match.Groups[1].Value });
     }
 
     private async Task Prepare(string path, int owner) {
@@ -331,7 +331,7 @@ sealed class ClientWindow : Form {
         // checks that the session generation and the window are still the same.
         for (int i = 0; i < 240; i++) {
             if (owner != generation || closing) throw new Exception("Reproducción cancelada.");
-            Dictionary<string, object> state = Data.Map(await session.Request("https://media.tienda.example", path, "POST", new { }));
+            Dictionary<string, object> state = Data.Map(await session.Request(Rules.Media, path, "POST", new { }));
             if (Data.Text(state, "state") == "ready") return;
             await Task.Delay(1500);
         }
@@ -408,7 +408,7 @@ sealed class ClientWindow : Form {
         try {
             await Grant(true, id);
             await Prepare("/api/musica/preparar/" + id + "?calidad=original", owner);
-            using (HttpResponseMessage response = await session.Http.GetAsync("https://media.tienda.example/api/musica/archivo/" + id + "?calidad=original", HttpCompletionOption.ResponseHeadersRead)) {
+            using (HttpResponseMessage response = await session.Http.GetAsync(Rules.Media + "/api/musica/archivo/" + id + "?calidad=original", HttpCompletionOption.ResponseHeadersRead)) {
                 if (!response.IsSuccessStatusCode) throw new Exception("No se pudo descargar esta canción.");
                 long bytes = response.Content.Headers.ContentLength ?? 0;
                 // The server must state the length, between 1 byte and 500 MiB (524,288,000
@@ -454,7 +454,7 @@ sealed class ClientWindow : Form {
         bool remote = false;
         object result;
         try {
-            result = await session.Request("https://tienda.example", "/musica/catalogo.json", "GET", null);
+            result = await session.Request(Rules.Public, "/musica/catalogo.json", "GET", null);
             session.Cache("catalog", result);
             remote = true;
         } catch {
@@ -483,7 +483,7 @@ sealed class ClientWindow : Form {
     private async Task<object> Highlights() {
         List<object> items = new List<object>();
         try {
-            object result = await session.Request("https://tienda.example", "/api/novedades", "GET", null);
+            object result = await session.Request(Rules.Public, "/api/novedades", "GET", null);
             Dictionary<string, object> saved = Data.Map(result);
             session.Cache("publicHighlights", saved);
             items.AddRange(Data.Array(saved.ContainsKey("items") ? saved["items"] : null));
@@ -547,7 +547,7 @@ sealed class ClientWindow : Form {
         try {
             // Only messages from the app origin's root page are handled, and anything over 300,000
             // characters is ignored.
-            if (e.Source != "https://app.vellelor.invalid/") return;
+            if (e.Source != Rules.Local + "/") return;
             if (e.WebMessageAsJson.Length > 300000) return;
             message = Data.Map(Data.Json.DeserializeObject(e.WebMessageAsJson));
         } catch {
@@ -569,7 +569,7 @@ sealed class ClientWindow : Form {
             else if (action == "highlights") payload = await Highlights();
             else if (action == "movies") {
                 try {
-                    payload = await session.Request("https://tienda.example", "/catalogo-publico.json", "GET", null);
+                    payload = await session.Request(Rules.Public, "/catalogo-publico.json", "GET", null);
                     session.Cache("movies", new { items = payload });
                 } catch {
                     Dictionary<string, object> saved = Data.Map(session.Cached("movies"));
@@ -658,7 +658,7 @@ sealed class ClientWindow : Form {
                 string code = Data.Text(data, "code");
                 if (!Rules.Match(code, "^\\d{1,8}$")) throw new Exception("Película no disponible.");
                 await Grant(false, code);
-                payload = await session.Request("https://media.tienda.example", "/api/reproducciones/" + code, "GET", null);
+                payload = await session.Request(Rules.Media, "/api/reproducciones/" + code, "GET", null);
             } else if (action == "movieFile") {
                 if (preview) throw new Exception();
                 string path = Data.Text(data, "path"), prepare = Data.Text(data, "prepare");
@@ -671,7 +671,7 @@ sealed class ClientWindow : Form {
             } else if (action == "tracks") {
                 string path = Data.Text(data, "path");
                 if (preview || !Rules.MediaPath(path) || !path.StartsWith("/api/pistas/")) throw new Exception();
-                payload = await session.Request("https://media.tienda.example", path, "GET", null);
+                payload = await session.Request(Rules.Media, path, "GET", null);
             } else if (action == "subtitle") {
                 string path = Data.Text(data, "path"), prepare = Data.Text(data, "prepare");
                 if (preview || !path.StartsWith("/api/subtitulo/") || !Rules.MediaPath(path) || !Rules.MediaPath(prepare) || !prepare.StartsWith("/api/preparar-subtitulo/")) throw new Exception();
@@ -732,7 +732,7 @@ sealed class ClientWindow : Form {
     }
 
     private async Task<object> CheckUpdate(bool install) {
-        Dictionary<string, object> data = Data.Map(await session.Request("https://tienda.example", "/windows/version.json", "GET", null));
+        Dictionary<string, object> data = Data.Map(await session.Request(Rules.Public, "/windows/version.json", "GET", null));
         string version = Data.Text(data, "version"), url = Data.Text(data, "url"), hash = Data.Text(data, "sha256");
         Version current = Assembly.GetExecutingAssembly().GetName().Version, latest;
         // Only a version strictly newer than the running assembly counts. An unparseable version
@@ -741,7 +741,7 @@ sealed class ClientWindow : Form {
         Uri uri;
         // The installer must come from the same origin with the fixed file name pattern, and its
         // hash must be 64 lower-case hex characters.
-        if (!Uri.TryCreate(url, UriKind.Absolute, out uri) || uri.GetLeftPart(UriPartial.Authority) != "https://tienda.example" || !Rules.Match(uri.AbsolutePath, "^/windows/prilabex-\\d+\\.\\d+\\.\\d+-x64\\.exe$") || !Rules.Match(hash, "^[a-f0-9]{64}$")) throw new Exception("La actualización no es válida.");
+        if (!Uri.TryCreate(url, UriKind.Absolute, out uri) || uri.GetLeftPart(UriPartial.Authority) != Rules.Public || !Rules.Match(uri.AbsolutePath, "^/windows/prilabex-\\d+\\.\\d+\\.\\d+-x64\\.exe$") || !Rules.Match(hash, "^[a-f0-9]{64}$")) throw new Exception("La actualización no es válida.");
         if (!install) return new { available = true };
         if (MessageBox.Show(this, "Actualizar aplicación", "VelleLor", MessageBoxButtons.OKCancel, MessageBoxIcon.Information) != DialogResult.OK) return new { cancelled = true };
         using (HttpResponseMessage response = await session.Http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead)) {

@@ -39,14 +39,14 @@ internal static class SelfTest {
         var root = Path.Combine(Path.GetTempPath(), "VelleLorTest-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(root);
         try {
-            Check(Rules.Trusted("https://media.streamhub.example/api/musica/archivo/abc"), "host de medios");
+            Check(Rules.Trusted(Rules.Media + "/api/musica/archivo/abc"), "host de medios");
             // Each origin differs from a trusted one by only one part: the scheme, a host suffix,
             // user info, the port, or a non-web scheme.
             foreach (var origin in new[] {
-                "http://streamhub.example",
-                "https://streamhub.example.evil.test/",
-                "https://evil.test@streamhub.example/",
-                "https://streamhub.example:444/",
+                "http://shop.example",
+                "https://shop.example.evil.test/",
+                "https://evil.test@shop.example/",
+                "https://shop.example:444/",
                 "file:///C:/Windows",
                 "javascript:alert(1)"
             }) {
@@ -153,7 +153,7 @@ internal static class SelfTest {
             transport.Json = Data.Json.Serialize(new {
                 active = true,
                 expires = Data.Now + 90L * 86400000L,
-                session = new { name = new string('b', 64), iat = Data.Now, verifyAt = Data.Now + 88L * 86400000L, revoked = 0 }
+                offline = new { account = new string('b', 64), serverNow = Data.Now, verifyAt = Data.Now + 88L * 86400000L, resetAt = 0 }
             });
             api.Api("musica/estado", "GET", null).GetAwaiter().GetResult();
             var expires = Data.Number(api.State, "expires");
@@ -161,7 +161,7 @@ internal static class SelfTest {
             transport.Json = Data.Json.Serialize(new {
                 active = false,
                 expires = (object)null,
-                session = new { name = new string('b', 64), iat = Data.Now, verifyAt = Data.Now, revoked = 0 }
+                offline = new { account = new string('b', 64), serverNow = Data.Now, verifyAt = Data.Now, resetAt = 0 }
             });
             api.Api("musica/estado", "GET", null).GetAwaiter().GetResult();
             // A null expires from the server must leave the stored date alone so that cleanup can
