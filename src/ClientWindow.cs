@@ -524,9 +524,9 @@ sealed class ClientWindow : Form {
             }
             Send(new { type = "license", licensed = session.License() });
         } catch (ApiFailure failure) {
-            if (failure.Status == 401) {
-                // A 401 bumps the generation and empties the stream map, so open streams and
-                // pending preparations stop.
+            if (failure.Status == 401 && session.Revoked) {
+                // A 401 that revoked the session bumps the generation and empties the stream map,
+                // so open streams and pending preparations stop.
                 generation++;
                 streams.Clear();
                 Send(new { type = "revoked", message = "Tu sesión terminó o la cuenta se abrió en otro dispositivo. Inicia sesión de nuevo." });
