@@ -104,6 +104,16 @@ internal static class SelfTest {
             using (var audio = new EncryptedAudio(midPath, key, "cuenta:cancion", plain.Length, () => true)) {
                 Reject(() => audio.Read(new byte[40], 0, 40), "bloque alterado");
             }
+            // A 100-byte limit over 210000 bytes must end the stream after exactly 100 bytes.
+            using (var limited = new LimitedStream(new MemoryStream(plain), 100, null)) {
+                var buffer = new byte[1000];
+                Check(limited.Read(buffer, 0, 1000) == 100 && limited.Read(buffer, 0, 1000) == 0, "límite de flujo");
+            }
+            // A download stops when the check fails, and when the input ends before the expected
+            // length, or runs past it.
+            Reject(() => new CheckedInput(new MemoryStream(plain), () => false, plain.Length).Read(new byte[10], 0, 10), "descarga cancelada");
+            Reject(() => EncryptedAudio.Write(Path.Combine(root, "corta.enc"), new CheckedInput(new MemoryStream(plain), () => true, plain.Length + 1), key, "cuenta:cancion"), "descarga incompleta");
+            Reject(() => EncryptedAudio.Write(Path.Combine(root, "larga.enc"), new CheckedInput(new MemoryStream(plain), () => true, plain.Length - 1), key, "cuenta:cancion"), "descarga más larga de lo anunciado");
 
             var session = new Session(Path.Combine(root, "session"));
             session.State["name"] = "Cuenta de prueba";
