@@ -274,7 +274,6 @@ class Handler(BaseHTTPRequestHandler):
         url, host = urlsplit(self.path), re.sub(r":\d+$", "", self.headers.get("Host", "")).lower()
         try:
             length = int(self.headers.get("Content-Length") or 0)
-            if length > 1 << 20: self.close_connection = True; raise Fail(413, "Solicitud demasiado grande.")
             raw = self.rfile.read(length) if length > 0 else b""
             try: body = json.loads(raw) if raw.strip() else {}
             except ValueError: body = None
@@ -296,7 +295,7 @@ class Handler(BaseHTTPRequestHandler):
         self.end_headers()
         self.wfile.write(data)
 
-    do_POST = do_PUT = do_DELETE = do_PATCH = do_GET
+    do_POST = do_GET
 
 
 def main():
