@@ -34,9 +34,8 @@
     all('[data-tab]').forEach(b => b.classList.toggle('activa', b.dataset.tab === tab));
   };
   all('[data-tab]').forEach(b => b.addEventListener('click', () => show(b.dataset.tab)));
-  all('[data-form]').forEach(b => b.addEventListener('click', () => {
-    ['entrar', 'registro', 'recuperar'].forEach(f => { $(f).hidden = f !== b.dataset.form; });
-  }));
+  const showForm = form => ['entrar', 'registro', 'recuperar'].forEach(f => { $(f).hidden = f !== form; });
+  all('[data-form]').forEach(b => b.addEventListener('click', () => showForm(b.dataset.form)));
   const form = (id, fn) => $(id).addEventListener('submit', e => { e.preventDefault(); fn(e.target.elements).catch(fail); });
   form('entrar', f => E.call('login', { email: f.email.value, password: f.clave.value }).then(setState));
   form('registro', f => E.call('register', { name: f.nombre.value, email: f.email.value, password: f.clave.value }).then(setState));
@@ -59,6 +58,8 @@
     $('principal').hidden = $('pestanas').hidden = $('reproductor').hidden = !state.signedIn;
     marks();
     rentals();
+    // A change of account empties the account forms and leaves the sign-in form showing.
+    if (!!state.signedIn !== signed) { all('.acceso form').forEach(f => f.reset()); showForm('entrar'); }
     if (state.signedIn && !signed) {
       show('musica');
       catalogReady.then(start);
