@@ -395,7 +395,10 @@ sealed class ClientWindow : Form {
         if (downloading) throw new Exception("Espera a que termine la descarga actual.");
         Dictionary<string, object> meta;
         if (!tracks.TryGetValue(id, out meta) || Data.Text(meta, "kind") != "audio") throw new Exception("Solo se descargan canciones.");
-        await session.Api("musica/estado", "GET", null);
+        // The flag is held during the status call too, so a second request that arrives while it
+        // is awaited stops at the check above.
+        downloading = true;
+        try { await session.Api("musica/estado", "GET", null); } finally { downloading = false; }
         LoadDownloads();
         SweepDownloads();
         if (!session.License()) throw new Exception("Necesitas un plan de Música activo.");

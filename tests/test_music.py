@@ -1,4 +1,5 @@
 # Playing and downloading music behind the plan check, the offline copy and its byte ranges.
+import json
 from conftest import approve
 
 TRACK = "62751f2b73fa1548cc2d"
@@ -23,7 +24,9 @@ def test_play_streams_the_track_with_ranges(member):
 
 
 def test_download_reports_progress_and_plays_offline(member):
-    assert member.call("download", {"id": TRACK}) == {"id": TRACK}
+    member.send(json.dumps({"request": "90", "action": "download", "payload": {"id": TRACK}}))
+    assert member.fails("download", {"id": TRACK}) == "Espera a que termine la descarga actual."
+    assert member.wait(lambda m: m.get("response") == "90")["value"] == {"id": TRACK}
     assert member.event("downloaded")["id"] == TRACK
     assert [m["percent"] for m in member.seen if m.get("type") == "downloadProgress"][-1] == 100
     assert member.call("state")["downloads"] == [TRACK]
