@@ -124,7 +124,7 @@ internal static class Data
 {
     public static readonly JavaScriptSerializer Json = new JavaScriptSerializer { MaxJsonLength = 32 * 1024 * 1024, RecursionLimit = 100 };
     public static Dictionary<string, object> Map(object value) { return value as Dictionary<string, object> ?? new Dictionary<string, object>(); }
-    public static string Text(Dictionary<string, object> v, string key) { object x; return v.TryGetValue(key, out x) && x != null ? Convert.ToString(x) : ""; }
+    public static string Text(Dictionary<string, object> v, string key) { object x; return v.TryGetValue(key, out x) && x != null ? Convert.ToString(x, System.Globalization.CultureInfo.InvariantCulture) : ""; }
     public static double Number(Dictionary<string, object> v, string key) { double n; return double.TryParse(Text(v, key), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out n) ? n : 0; }
     public static object[] Array(object value) { return value as object[] ?? new object[0]; }
     public static string Hash(string s) { using (var h = SHA256.Create()) { return BitConverter.ToString(h.ComputeHash(Encoding.UTF8.GetBytes(s))).Replace("-", "").ToLowerInvariant(); } }

@@ -10,7 +10,8 @@ PAGE = "https://app.client.example"
 class App:
     def __init__(self, run, *args, version=None, display=None):
         self.run, self.lines, self.count = run, queue.Queue(), 0
-        env = dict(os.environ, VELLELOR_RUN=run, VELLELOR_DATA=os.path.join(run, "catalog.json"))
+        # The program runs under a Spanish locale, as on its users' machines: numbers take a decimal comma.
+        env = dict(os.environ, VELLELOR_RUN=run, VELLELOR_DATA=os.path.join(run, "catalog.json"), LANG="es_CO.UTF-8")
         env.pop("DISPLAY", None)
         if display:
             env["DISPLAY"] = display

@@ -16,8 +16,8 @@ def test_register_login_recover_and_logout(app):
 
 def test_player_state_is_saved_per_account(member):
     member.call("catalog")
-    member.call("playerState", {"ids": [TRACK, "d81d0ee8b75b0ac57208", OTHER], "index": 2, "position": 12, "mode": 4, "volume": 30, "muted": True})
-    assert member.call("state")["player"] == {"ids": [TRACK, OTHER], "index": 1, "position": 12, "mode": 4, "volume": 30, "muted": True}
+    member.call("playerState", {"ids": [TRACK, "d81d0ee8b75b0ac57208", OTHER], "index": 2, "position": 12.5, "mode": 4, "volume": 30, "muted": True})
+    assert member.call("state")["player"] == {"ids": [TRACK, OTHER], "index": 1, "position": 12.5, "mode": 4, "volume": 30, "muted": True}
 
 
 def test_api_keeps_to_its_routes_and_serves_a_saved_copy_offline(member):
