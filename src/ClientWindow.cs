@@ -158,7 +158,8 @@ sealed class ClientWindow : Form {
         if (value) {
             savedBorder = FormBorderStyle;
             savedWindow = WindowState;
-            savedBounds = Bounds;
+            // A maximized window's Bounds are the maximized ones, so its normal bounds are saved.
+            savedBounds = WindowState == FormWindowState.Normal ? Bounds : RestoreBounds;
             // A maximized window ignores new bounds, so the state is set to normal before the
             // borderless screen rectangle is applied.
             WindowState = FormWindowState.Normal;
