@@ -177,9 +177,10 @@ sealed class ClientWindow : Form {
     protected override void WndProc(ref Message m) {
         const int appCommand = 0x0319, play = 14, pause = 13, next = 11, previous = 12;
         // The command sits in the upper word of LParam, and the mask drops the device bits. For
-        // example, 0x000E0000 gives 14, which maps to "toggle".
+        // example, 0x000E0000 gives 14, which maps to "toggle". LParam is read as a long, since a
+        // mouse's command (device bit 0x80000000) overflows an int in a 64-bit process.
         if (m.Msg == appCommand) {
-            int command = ((int)m.LParam >> 16) & 0x07FF;
+            int command = (int)(((long)m.LParam >> 16) & 0x07FF);
             string action = command == play ? "toggle" : command == pause ? "pause" : command == next ? "next" : command == previous ? "previous" : null;
             if (action != null) {
                 Send(new { type = "control", action = action });
