@@ -175,13 +175,13 @@ sealed class ClientWindow : Form {
     }
 
     protected override void WndProc(ref Message m) {
-        const int appCommand = 0x0319, play = 14, pause = 13, next = 11, previous = 12;
+        const int appCommand = 0x0319, playPause = 14, stop = 13, next = 11, previous = 12;
         // The command sits in the upper word of LParam, and the mask drops the device bits. For
         // example, 0x000E0000 gives 14, which maps to "toggle". LParam is read as a long, since a
         // mouse's command (device bit 0x80000000) overflows an int in a 64-bit process.
         if (m.Msg == appCommand) {
             int command = (int)(((long)m.LParam >> 16) & 0x07FF);
-            string action = command == play ? "toggle" : command == pause ? "pause" : command == next ? "next" : command == previous ? "previous" : null;
+            string action = command == playPause ? "toggle" : command == stop ? "pause" : command == next ? "next" : command == previous ? "previous" : null;
             if (action != null) {
                 Send(new { type = "control", action = action });
                 // Returning 1 without calling the base marks the key as handled. Other commands go
@@ -238,7 +238,7 @@ sealed class ClientWindow : Form {
             // above allowed. Unknown ids, including ones dropped when the map was cleared, answer
             // 401.
             if (!streams.TryGetValue(path.Substring(8), out streamPath) || session.Revoked) throw new ApiFailure(401, "Sesión no disponible.", "");
-            string request = e.Request.Headers.Contains("Range") ? e.Request.Headers.GetHeader("Range") : null;
+            string range = e.Request.Headers.Contains("Range") ? e.Request.Headers.GetHeader("Range") : null;
             if (streamPath.StartsWith("offline:")) {
                 // "offline:" is also 8 characters. The rest is the 20-hex track id that Play put
                 // after the prefix.
@@ -247,7 +247,7 @@ sealed class ClientWindow : Form {
                 if (entry == null || !session.License()) throw new ApiFailure(403, "La autorización de Música no está vigente.", "");
                 long size = (long)Data.Number(entry, "bytes");
                 Tuple<long, long> bytes;
-                try { bytes = Rules.Range(request, size); }
+                try { bytes = Rules.Range(range, size); }
                 catch {
                     e.Response = view.CoreWebView2.Environment.CreateWebResourceResponse(new MemoryStream(), 416, "Range Not Satisfiable", "Content-Range: bytes */" + size + "\r\n");
                     return;
@@ -260,17 +260,17 @@ sealed class ClientWindow : Form {
                 // The range is inclusive at both ends. For example, "bytes=0-999" gives Item1 0
                 // and Item2 999, so 1000 bytes are sent.
                 long length = bytes.Item2 - bytes.Item1 + 1;
-                string offlineHeaders = "Content-Type: audio/mpeg\r\nAccept-Ranges: bytes\r\nCache-Control: no-store\r\nContent-Length: " + length + "\r\n" + (request == null ? "" : "Content-Range: bytes " + bytes.Item1 + "-" + bytes.Item2 + "/" + size + "\r\n");
-                e.Response = view.CoreWebView2.Environment.CreateWebResourceResponse(new LimitedStream(reader, length, null), request == null ? 200 : 206, "OK", offlineHeaders);
+                string offlineHeaders = "Content-Type: audio/mpeg\r\nAccept-Ranges: bytes\r\nCache-Control: no-store\r\nContent-Length: " + length + "\r\n" + (range == null ? "" : "Content-Range: bytes " + bytes.Item1 + "-" + bytes.Item2 + "/" + size + "\r\n");
+                e.Response = view.CoreWebView2.Environment.CreateWebResourceResponse(new LimitedStream(reader, length, null), range == null ? 200 : 206, "OK", offlineHeaders);
                 return;
             }
             if (!Rules.MediaPath(streamPath)) throw new Exception();
             using (HttpRequestMessage remote = new HttpRequestMessage(HttpMethod.Get, Rules.Media + streamPath)) {
-                if (request != null) {
+                if (range != null) {
                     // No size is known before the upstream answers. The range is only checked
                     // against long.MaxValue here before it is forwarded unchanged.
-                    Rules.Range(request, long.MaxValue);
-                    remote.Headers.TryAddWithoutValidation("Range", request);
+                    Rules.Range(range, long.MaxValue);
+                    remote.Headers.TryAddWithoutValidation("Range", range);
                 }
                 HttpResponseMessage upstream = await session.Http.SendAsync(remote, HttpCompletionOption.ResponseHeadersRead);
                 if (!upstream.IsSuccessStatusCode) {

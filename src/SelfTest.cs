@@ -76,10 +76,10 @@ internal static class SelfTest {
 
             var plain = Data.Bytes(210000);
             var key = Data.Bytes(32);
-            var midPath = Path.Combine(root, "test.enc");
-            EncryptedAudio.Write(midPath, new MemoryStream(plain), key, "cuenta:cancion");
+            var encryptedPath = Path.Combine(root, "test.enc");
+            EncryptedAudio.Write(encryptedPath, new MemoryStream(plain), key, "cuenta:cancion");
             bool allowed = true;
-            using (var audio = new EncryptedAudio(midPath, key, "cuenta:cancion", plain.Length, () => allowed)) {
+            using (var audio = new EncryptedAudio(encryptedPath, key, "cuenta:cancion", plain.Length, () => allowed)) {
                 // 65520 and 131040 make the 1000-byte read cross the 65536 and 131072 boundaries,
                 // and 209000 reads exactly the last 1000 bytes.
                 foreach (var offset in new[] { 0, 65520, 65536, 131040, 209000 }) {
@@ -94,14 +94,14 @@ internal static class SelfTest {
                 Reject(() => audio.Read(new byte[1], 0, 1), "licencia vencida durante lectura");
             }
             // Only the context string differs, so decryption must fail for another account's file.
-            using (var audio = new EncryptedAudio(midPath, key, "otra-cuenta:cancion", plain.Length, () => true)) {
+            using (var audio = new EncryptedAudio(encryptedPath, key, "otra-cuenta:cancion", plain.Length, () => true)) {
                 Reject(() => audio.Read(new byte[20], 0, 20), "cuenta equivocada");
             }
-            var tampered = File.ReadAllBytes(midPath);
+            var tampered = File.ReadAllBytes(encryptedPath);
             // Flipping one stored byte must cause a failure when the start of the file is read.
             tampered[200] ^= 42;
-            File.WriteAllBytes(midPath, tampered);
-            using (var audio = new EncryptedAudio(midPath, key, "cuenta:cancion", plain.Length, () => true)) {
+            File.WriteAllBytes(encryptedPath, tampered);
+            using (var audio = new EncryptedAudio(encryptedPath, key, "cuenta:cancion", plain.Length, () => true)) {
                 Reject(() => audio.Read(new byte[40], 0, 40), "bloque alterado");
             }
             // A 100-byte limit over 210000 bytes must end the stream after exactly 100 bytes.
@@ -146,8 +146,8 @@ internal static class SelfTest {
             // This is read after Logout, so the file must still exist or the run fails here.
             var sessionFile = File.ReadAllBytes(Path.Combine(restored.Folder, "sesion.bin"));
             Check(!Encoding.UTF8.GetString(sessionFile).Contains("test@example.invalid"), "manifiesto no guarda identidad en claro");
-            var seenAt = Data.Now - (long)5 * 24 * 60 * 60 * 1000;
-            Check(!Rules.RemoveDownload(Data.Now, seenAt, 0, seenAt - 24L * 60 * 60 * 1000), "conservación al quinto día");
+            var expired = Data.Now - (long)5 * 24 * 60 * 60 * 1000;
+            Check(!Rules.RemoveDownload(Data.Now, expired, 0, expired - 24L * 60 * 60 * 1000), "conservación al quinto día");
             Check(Rules.RemoveDownload(Data.Now, Data.Now - (long)15 * 24 * 60 * 60 * 1000, 0, 1), "limpieza al día quince");
             // With a zero clock nothing may be deleted.
             Check(!Rules.RemoveDownload(0, 1, 0, 1), "no borrar con reloj no verificado");
