@@ -31,8 +31,7 @@ internal sealed class CheckedInput : Stream {
         if (total > expected || (bytes == 0 && total != expected)) {
             throw new IOException("Descarga incompleta.");
         }
-        // Throttled to one report per 300 Data.Now units, but the final 100% report always goes
-        // out.
+        // Throttled to one report per 300 ms, but the final 100% report always goes out.
         if (progress != null && (Data.Now - lastReport > 300 || total == expected)) {
             lastReport = Data.Now;
             progress(100.0 * total / expected);

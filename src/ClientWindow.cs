@@ -127,7 +127,7 @@ sealed class ClientWindow : Form {
                     Send(new { type = "license", licensed = session.License() });
                     // The stored wall time never goes backwards. Math.Max keeps the larger of the
                     // old value and now.
-                    session.State["lastWall"] = Math.Max(Data.Number(session.State, "lastWall"), (double)Data.Now);
+                    session.State["lastWall"] = Math.Max(Data.Number(session.State, "lastWall"), Data.Now);
                     session.Save();
                 }
                 await CheckSession();
@@ -422,20 +422,18 @@ sealed class ClientWindow : Form {
                 DriveInfo drive = new DriveInfo(Path.GetPathRoot(folder));
                 if (!Rules.DownloadFits(drive.AvailableFreeSpace, drive.TotalSize, bytes)) throw new Exception("No hay espacio suficiente en tu equipo.");
                 byte[] seed = Data.Bytes(32);
-                Action write = null;
                 using (Stream input = await response.Content.ReadAsStreamAsync()) {
                     // The write runs on a thread-pool thread, and WebView2 must be called from the
                     // UI thread. Progress is therefore marshalled with BeginInvoke and dropped
                     // once the window is closing.
-                    write = () => EncryptedAudio.Write(part, new CheckedInput(input, () => owner == generation && session.License(), bytes, percent => { if (!closing) BeginInvoke((Action)delegate { Send(new { type = "downloadProgress", id = id, percent = Math.Round(percent) }); }); }), seed, account + ":" + id);
-                    await Task.Run(write);
+                    await Task.Run(() => EncryptedAudio.Write(part, new CheckedInput(input, () => owner == generation && session.License(), bytes, percent => { if (!closing) BeginInvoke((Action)delegate { Send(new { type = "downloadProgress", id = id, percent = Math.Round(percent) }); }); }), seed, account + ":" + id));
                 }
                 // The account was captured before the transfer. A login, logout, revocation or
                 // lapsed licence during the write discards the file in the finally block.
                 if (owner != generation || account != session.Account || !session.License()) throw new Exception("La sesión cambió durante la descarga.");
                 // The finished part file is opened once with its seed before it replaces the final
                 // file. If the constructor throws, the move never happens.
-                using (EncryptedAudio check = new EncryptedAudio(part, seed, account + ":" + id, bytes, () => true)) {}
+                using (new EncryptedAudio(part, seed, account + ":" + id, bytes, () => true)) {}
                 if (File.Exists(file)) File.Delete(file);
                 File.Move(part, file);
                 // The JSON round trip stores a plain dictionary, the same shape Entry reads back
@@ -482,14 +480,13 @@ sealed class ClientWindow : Form {
         // Otherwise the first run would mark every track as new.
         if (remote && oldIds.Count > 0) foreach (string addedId in tracks.Keys.Where(x => !oldIds.Contains(x))) firstSeen[addedId] = Data.Now;
         session.Cache("newCatalog", firstSeen);
-        return new { tracks = tracks.Values.ToArray(), current = remote, updated = Data.Text(Data.Map(result), "updated") };
+        return new { tracks = tracks.Values.ToArray(), current = remote, updated = Data.Text(catalog, "updated") };
     }
 
     private async Task<object> Highlights() {
         List<object> items = new List<object>();
         try {
-            object result = await session.Request(Rules.Public, "/api/novedades", "GET", null);
-            Dictionary<string, object> saved = Data.Map(result);
+            Dictionary<string, object> saved = Data.Map(await session.Request(Rules.Public, "/api/novedades", "GET", null));
             session.Cache("publicHighlights", saved);
             items.AddRange(Data.Array(saved.ContainsKey("items") ? saved["items"] : null));
         } catch {
@@ -565,7 +562,6 @@ sealed class ClientWindow : Form {
         object payload = null;
         try {
             object rawPayload = message.ContainsKey("payload") ? message["payload"] : null;
-            payload = rawPayload;
             Dictionary<string, object> data = Data.Map(rawPayload);
             if (action == "ready") {
                 ready = true;

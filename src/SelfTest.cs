@@ -146,9 +146,9 @@ internal static class SelfTest {
             // This is read after Logout, so the file must still exist or the run fails here.
             var sessionFile = File.ReadAllBytes(Path.Combine(restored.Folder, "sesion.bin"));
             Check(!Encoding.UTF8.GetString(sessionFile).Contains("test@example.invalid"), "manifiesto no guarda identidad en claro");
-            var expired = Data.Now - (long)5 * 24 * 60 * 60 * 1000;
+            var expired = Data.Now - 5L * 24 * 60 * 60 * 1000;
             Check(!Rules.RemoveDownload(Data.Now, expired, 0, expired - 24L * 60 * 60 * 1000), "conservación al quinto día");
-            Check(Rules.RemoveDownload(Data.Now, Data.Now - (long)15 * 24 * 60 * 60 * 1000, 0, 1), "limpieza al día quince");
+            Check(Rules.RemoveDownload(Data.Now, Data.Now - 15L * 24 * 60 * 60 * 1000, 0, 1), "limpieza al día quince");
             // With a zero clock nothing may be deleted.
             Check(!Rules.RemoveDownload(0, 1, 0, 1), "no borrar con reloj no verificado");
             Check(Rules.RemoveDownload(Data.Now, Data.Now + 86400000L, Data.Now - 1000L, Data.Now - 2000L), "renovación tardía limpia claves antiguas");
